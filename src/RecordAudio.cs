@@ -18,8 +18,8 @@ public class RecordAudio : MonoBehaviour {
 
 	void Awake () 
 	{
-		// The target is a path inside the packaged app, opened directly with FileStream.
-		fileName = "jar:file://" + Application.dataPath + "!/assets/recTest.wav";
+		// The target is in the app's writable data folder, opened directly with FileStream.
+		fileName = Application.persistentDataPath + "/recTest.wav";
 		print (fileName);
 		AudioConfiguration config = AudioSettings.GetConfiguration();
 		// Forcing the output rate to 44100 keeps the WAV header's rate matched to the samples
@@ -191,9 +191,9 @@ public class RecordAudio : MonoBehaviour {
 		float[] samples = new float[numSamples];
 		//get data
 		clip.GetData(samples ,0);
-		// Keeps only samples up to the write position; the last element is not copied.
+		// Keeps only samples up to the write position.
 		float[] sendThisThing = new float[micPos];
-		System.Array.Copy (samples, sendThisThing, sendThisThing.Length-1);
+		System.Array.Copy (samples, sendThisThing, sendThisThing.Length);
 		// Mono clip at the output rate, matching the Microphone.Start request.
 		AudioClip _audioClip = AudioClip.Create (
 			"playRecordClip",
