@@ -148,13 +148,19 @@ public class Scene {
 		return canvas.transform.GetComponentsInChildren<T> () [n];
 	}
 
+	static string Tint (Color color)
+	{
+		return color.Equals (Color.white) ? "" : " " + color;
+	}
+
 	/// <summary>
-	/// Every active text, image and slider of the canvas in hierarchy order, then the sound.
+	/// Every active text, image and slider of the canvas in hierarchy order (colours other than
+	/// white shown), then the sound.
 	/// </summary>
 	public void Print ()
 	{
 		foreach (Component c in canvas.transform.GetComponentsInChildren<Component> ()) {
-			string shown = c is TextMeshProUGUI t ? "\"" + t.text + "\" " + t.color : c is Image i ? (i.sprite ? i.sprite.name : "no sprite") + " " + i.color : c is Slider s ? s.value.ToString ("0.00") + " of " + s.maxValue.ToString ("0.00") : null;
+			string shown = c is TextMeshProUGUI t ? "\"" + t.text + "\"" + Tint (t.color) : c is Image i ? (i.sprite ? i.sprite.name : "no sprite") + Tint (i.color) : c is Slider s ? s.value.ToString ("0.00") + " of " + s.maxValue.ToString ("0.00") : null;
 			if (shown != null) {
 				Console.WriteLine ("{0}: {1}", c.gameObject.name, shown);
 			}

@@ -1,8 +1,8 @@
 // Stand-in for the Bluetooth LE plug-in (BluetoothLEHardwareInterface), written from its callers in
 // src/: a simulated radio. The devices in range come from the file named by the setting BLE_DEVICES,
 // one a line: address|name|service|characteristic,characteristic|packets file (relative to the
-// devices file; blank lines and lines starting with # skipped). A subscribed device hands on one
-// line of its packets file (hex bytes) a frame, lines appended while it runs included.
+// devices file; blank lines and lines starting with # skipped). A subscribed device hands on the
+// next line of its packets file (hex bytes) each frame, lines appended while it runs included.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,11 +59,12 @@ public class BluetoothLEHardwareInterface {
 			return;
 		}
 		notificationAction?.Invoke (name, characteristic);
-		int next = 0;
 		receiver.subscriptions [name] = () => {
 			string[] packets = File.ReadAllLines (device [4]);
+			receiver.read.TryGetValue (name, out int next);
 			if (next < packets.Length) {
-				action (name, characteristic, Convert.FromHexString (packets [next++].Replace (" ", "")));
+				receiver.read [name] = next + 1;
+				action (name, characteristic, Convert.FromHexString (packets [next].Replace (" ", "")));
 			}
 		};
 	}
@@ -100,6 +101,8 @@ public class BluetoothDeviceScript : MonoBehaviour {
 	internal Action<string, string> scanAction;
 	internal Dictionary<string, string[]> connected = new Dictionary<string, string[]> ();
 	internal Dictionary<string, Action> subscriptions = new Dictionary<string, Action> ();
+	// Each device's place in its packets file, kept across subscriptions.
+	internal Dictionary<string, int> read = new Dictionary<string, int> ();
 
 	void Update ()
 	{

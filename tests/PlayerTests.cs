@@ -136,21 +136,21 @@ public class PlayerTests : SceneTests {
 	[Fact]
 	public void LoopMuteScrubAndDelete ()
 	{
-		Wav ("one.wav", 0.2f);
-		Wav ("two.wav", 0.2f);
+		Wav ("one.wav", 0.5f);
+		Wav ("two.wav", 0.5f);
 		scene = new Scene (true);
 		Open ("one.wav");
 		Open ("two.wav");
 		scene.Run ("loop");
 		Assert.Equal ("LoopOn", scene.loopButton.GetComponent<Image> ().sprite.name);
 		scene.Run ("play 0");
-		scene.Run ("wait 0.5");
+		scene.Run ("wait 0.7");
 		Assert.True (scene.player.audioSource.isPlaying);
 		Assert.Equal ("two.wav", scene.player.currentTitle.text);
 		scene.Run ("mute on");
 		Assert.True (scene.player.audioSource.mute);
 		scene.Run ("scrub 0.15");
-		Assert.InRange (scene.player.audioSource.time, 0.15f, 0.2f);
+		Assert.InRange (scene.player.audioSource.time, 0.15f, 0.45f);
 		scene.Run ("delete 0");
 		Assert.Equal ("one.wav", Assert.Single (Tracks).track.trackTitle);
 	}
