@@ -362,9 +362,9 @@ namespace UnityEngine
 		/// </summary>
 		internal void Mix (float[] output, int rate)
 		{
-			for (int i = 0; i < output.Length && !mute; i++) {
+			for (int i = 0; i < output.Length; i++) {
 				int sample = (int)((time + i / 2 * pitch / rate) * clip.frequency);
-				if (sample >= 0 && sample < clip.samples) {
+				if (!mute && sample >= 0 && sample < clip.samples) {
 					output [i] += clip.data [sample * clip.channels + Math.Min (i % 2, clip.channels - 1)];
 				}
 			}
