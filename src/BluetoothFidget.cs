@@ -248,7 +248,8 @@ public class BluetoothFidget : MonoBehaviour
 	}
 	void OnApplicationFocus (bool hasFocus)
 	{
-		if (peripheralName != null && hasFocus && !accessingAppleMusic) {
+		// The pause handler reconnects on resume, so focus reconnects only a link that is down.
+		if (peripheralName != null && hasFocus && !accessingAppleMusic && !isConnected) {
 			connectBluetooth (peripheralName);
 		} else if(hasFocus && accessingAppleMusic) {
 			accessingAppleMusic = false;

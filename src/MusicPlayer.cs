@@ -60,9 +60,10 @@ public class MusicPlayer : MonoBehaviour {
 		GameObject button = Instantiate (trackButton, trackList);
 		button.GetComponent<TrackSelectButton> ().track = track;
 		button.GetComponent<TrackSelectButton> ().Init ();
-		// New tracks go to the top, so the index of every existing button in the list shifts by
-		// one.
+		// New tracks go to the top, so the index of every existing button in the list, the current
+		// song's among them, shifts by one.
 		button.transform.SetAsFirstSibling ();
+		currentSong++;
 
 	}
 	public void PlaySong(AudioTrack track, bool rewind)
@@ -120,7 +121,7 @@ public class MusicPlayer : MonoBehaviour {
 				audioSource.pitch = rpm;
 			}
 			//update the time text
-			currentTime.text = string.Format ("{0:0}:{1:00}", Mathf.Floor (audioSource.time / 60), audioSource.time % 60);
+			currentTime.text = string.Format ("{0:0}:{1:00}", Mathf.Floor (audioSource.time / 60), Mathf.Floor (audioSource.time % 60));
 			trackSlider.value = audioSource.time;
 			// At zero pitch neither branch runs, so the track holds its place.
 			if (audioSource.pitch > 0) {

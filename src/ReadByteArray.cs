@@ -126,11 +126,9 @@ public static class ReadByteArray
 		// Degrees per second to RPM: 720 gives 720 / 360 * 60 = 120.
 		var angulaRateZ = (( ((double)gyroZ) / ((double)360)) *60.0);
 		var proposedrealrpm = (uint)  Math.Abs(angulaRateZ);
-		// While the gyro path runs, LastRevCount stays 0, so the averaging queues are always
-		// cleared.
-		if (LastRevCount == 0) {
-			ResetRPMValue();
-		}
+		// The gyro path clears the revolution count and the averaging queues, so the revolution
+		// path starts afresh when the spin speeds up again.
+		ResetRPMValue();
 		return (uint) proposedrealrpm;
 	}
 
@@ -155,8 +153,9 @@ public static class ReadByteArray
 		
 		uint lrevs = LastRevCount;
 		
-		// The first reading after a reset only stores the count and returns 0.
-		if (lrevs>0) {
+		// The first reading after a reset, or after the counter goes backwards, only stores the
+		// count and returns 0.
+		if (lrevs>0 && revs >= lrevs) {
 			
 			
 			
@@ -179,13 +178,11 @@ public static class ReadByteArray
 				
 			}
 			
-			// Unsigned subtraction then a cast, so a counter that goes backwards gives a negative
-			// difference.
+			// The counter has not gone backwards, so the difference is never negative.
 			int diff2 = (int) (revs-lrevs);
 			
-			// Rates are truncated before multiplying by 60: 2 revs at 0.5 s average gives 4, then
-			// 240.
-			int rpm = ((int)((double)diff2 * secondsInverse)) * 60;
+			// Revolutions per second times 60: 2 revs at 0.5 s average gives 240.
+			int rpm = (int)((double)diff2 * secondsInverse * 60);
 			
 			
 			

@@ -69,7 +69,9 @@ public class RecordAudio : MonoBehaviour {
 			}
 			else {
 				recordNum++;
-				WriteHeader ();
+				lock (this) {
+					WriteHeader ();
+				}
 				print ("rec stop");
 			}
 		}
@@ -91,8 +93,11 @@ public class RecordAudio : MonoBehaviour {
 	void OnAudioFilterRead (float[] data, int channels)
 	{
 		
-		if (recOutput) {
-			ConvertAndWrite(data);
+		// Locked so that stopping never rewrites or closes the file in the middle of a buffer.
+		lock (this) {
+			if (recOutput) {
+				ConvertAndWrite(data);
+			}
 		}
 	}
 	private void ConvertAndWrite (float[] dataSource)
@@ -110,8 +115,8 @@ public class RecordAudio : MonoBehaviour {
 		
 		for (int i = 0; i<dataSource.Length; i++)
 		{
-			// Samples outside -1..1 overflow Int16 and throw.
-			intData[i] = Convert.ToInt16(dataSource[i] * rescaleFactor);
+			// Samples outside -1..1 are clipped to full scale, since they would overflow Int16.
+			intData[i] = Convert.ToInt16(Mathf.Clamp(dataSource[i], -1f, 1f) * rescaleFactor);
 			byte[] byteArr = new byte[2];
 			byteArr = System.BitConverter.GetBytes(intData[i]);
 			byteArr.CopyTo(bytesData, i * 2);
@@ -181,8 +186,9 @@ public class RecordAudio : MonoBehaviour {
 		
 
 		int micPos = Microphone.GetPosition (null);
-		// A position of 0 returns early and leaves the microphone running.
+		// A position of 0 gives no track, but the microphone still ends.
 		if(micPos == 0) {
+			Microphone.End(null);
 			return;
 		}
 		Microphone.End(null);

@@ -21,7 +21,7 @@ public class TrackSelectButton : MonoBehaviour {
 		origColor = title.color;
 		title.text = track.trackTitle;
 		// Minutes and seconds: a 125.4 s clip shows 2:05.
-		time.text = string.Format ("{0:0}:{1:00}", Mathf.Floor (track.trackClip.length / 60), track.trackClip.length % 60);
+		time.text = string.Format ("{0:0}:{1:00}", Mathf.Floor (track.trackClip.length / 60), Mathf.Floor (track.trackClip.length % 60));
 	}
 
 	public void Select(bool selected)
@@ -36,7 +36,10 @@ public class TrackSelectButton : MonoBehaviour {
 	}
 	public void DeleteTrack()
 	{
-		// Removing a button shifts the indices PlaySong and Update use for currentSong.
+		// Removing a button above the current song lowers its index by one.
+		if (System.Array.IndexOf (MusicPlayer.instance.trackList.GetComponentsInChildren<TrackSelectButton> (), this) < MusicPlayer.instance.currentSong) {
+			MusicPlayer.instance.currentSong--;
+		}
 		Destroy (this.gameObject);
 	}
 }

@@ -504,7 +504,7 @@ namespace UnityEngine
 			foreach (AudioSource source in Live<AudioSource> ().Where (s => s.isPlaying && s.clip)) {
 				source.Mix (output, rate);
 			}
-			Send ("OnAudioFilterRead", output.Select (s => Mathf.Clamp (s, -1f, 1f)).ToArray (), 2);
+			Send ("OnAudioFilterRead", output, 2);
 			Input.key = null;
 			foreach (GameObject gameObject in doomed) {
 				gameObject.transform.SetParent (null);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -51,6 +52,9 @@ public class BluetoothTests : SceneTests {
 		data = ReadByteArray.fromBytes (Packet (-3000000, 110));
 		Assert.InRange (data.RPMCount, 4800u, 6000u);
 		Assert.Equal (-1, data.spinDirection);
+		// Slowing into the gyro range and speeding up again starts the count afresh.
+		ReadByteArray.fromBytes (Packet (600000));
+		Assert.Equal (0u, ReadByteArray.fromBytes (Packet (-3000000, 300)).RPMCount);
 	}
 
 	[Fact]
@@ -120,8 +124,15 @@ public class BluetoothTests : SceneTests {
 		scene.Run ("connect 1");
 		scene.Run ("pause");
 		Assert.False (Fidget.isConnected);
+		var output = new StringWriter ();
+		Console.SetOut (output);
 		scene.Run ("resume");
 		Assert.True (Fidget.isConnected);
 		Assert.Equal ("CC:03", Fidget.peripheralName);
+		// A trip to the music library keeps the link, and no resume connects twice.
+		Fidget.accessingAppleMusic = true;
+		scene.Run ("pause");
+		scene.Run ("resume");
+		Assert.Single (Regex.Matches (output.ToString (), "connecting"));
 	}
 }

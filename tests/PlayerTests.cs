@@ -131,6 +131,14 @@ public class PlayerTests : SceneTests {
 		Until (() => scene.player.trackSlider.value > 0.1f);
 		Until (() => scene.player.currentTitle.text == "one.wav");
 		Until (() => scene.player.currentTitle.text == "two.wav");
+		// A file added while a track plays leaves the track below it next.
+		Wav ("three.wav", 0.3f);
+		scene.Run ("loop");
+		Open ("three.wav");
+		scene.Run ("loop");
+		scene.Run ("scrub 0.15");
+		Until (() => scene.player.trackSlider.value < 0.1f);
+		Assert.Equal ("one.wav", scene.player.currentTitle.text);
 	}
 
 	[Fact]
@@ -141,18 +149,23 @@ public class PlayerTests : SceneTests {
 		scene = new Scene (true);
 		Open ("one.wav");
 		Open ("two.wav");
+		Open (Wav ("three.wav", 0.5f));
 		scene.Run ("loop");
 		Assert.Equal ("LoopOn", scene.loopButton.GetComponent<Image> ().sprite.name);
-		scene.Run ("play 0");
+		scene.Run ("play 1");
 		scene.Run ("wait 0.7");
 		Assert.True (scene.player.audioSource.isPlaying);
 		Assert.Equal ("two.wav", scene.player.currentTitle.text);
 		scene.Run ("mute on");
 		Assert.True (scene.player.audioSource.mute);
+		// Deleting a track above the playing one leaves the track below it next.
+		scene.Run ("delete 0");
+		Assert.Equal (new[] { "two.wav", "one.wav" }, Tracks.Select (t => t.track.trackTitle));
+		scene.Run ("loop");
 		scene.Run ("scrub 0.15");
 		Assert.InRange (scene.player.audioSource.time, 0.15f, 0.45f);
-		scene.Run ("delete 0");
-		Assert.Equal ("one.wav", Assert.Single (Tracks).track.trackTitle);
+		Until (() => scene.player.trackSlider.value < 0.1f);
+		Assert.Equal ("one.wav", scene.player.currentTitle.text);
 	}
 
 	[Fact]
@@ -180,6 +193,8 @@ public class PlayerTests : SceneTests {
 		scene.Run ("play 0");
 		scene.Run ("record out");
 		scene.Run ("wait 0.2");
+		// Samples past full scale are clipped, not lost.
+		Engine.Send ("OnAudioFilterRead", new[] { 1.5f, -1.5f }, 2);
 		scene.Run ("record out");
 		byte[] file = File.ReadAllBytes ("recTest.wav");
 		Assert.Equal ("RIFF", Encoding.ASCII.GetString (file, 0, 4));
@@ -189,6 +204,7 @@ public class PlayerTests : SceneTests {
 		Assert.Equal (16, BitConverter.ToInt16 (file, 34));
 		Assert.Equal (file.Length - 44, BitConverter.ToInt32 (file, 40));
 		Assert.Contains (file.Skip (44), b => b != 0);
+		Assert.Equal (new short[] { 32767, -32767 }, new[] { BitConverter.ToInt16 (file, file.Length - 4), BitConverter.ToInt16 (file, file.Length - 2) });
 		Until (() => Tracks.Length == 2);
 		Assert.Equal ("Recording 1", Tracks [0].track.trackTitle);
 		Assert.Equal ("Me", Tracks [0].track.trackArtist);
