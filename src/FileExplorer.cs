@@ -39,21 +39,21 @@ public class FileExplorer : MonoBehaviour {
 		// Folders are listed first, then files matching each pattern in fileTypes in order; a file
 		// matching two patterns gets two buttons.
 		foreach (var dir in Directory.GetDirectories(path)) {
-			GameObject sh =  Instantiate(fileButton , fileHolder);
+			GameObject button =  Instantiate(fileButton , fileHolder);
 			
 			DirectoryInfo folder = new DirectoryInfo(dir);
 			
 			string folderName = folder.Name;
 			
-			sh.GetComponent<FileButtonScript>().Init(true, dir, folderName);
+			button.GetComponent<FileButtonScript>().Init(true, dir, folderName);
 		}
 		foreach(string filetype in fileTypes)
 		{
 			foreach (var file in Directory.GetFiles(path, filetype))
 			{
-				GameObject sh =  Instantiate(fileButton , fileHolder);
+				GameObject button =  Instantiate(fileButton , fileHolder);
 				string fileName = Path.GetFileName(file);
-				sh.GetComponent<FileButtonScript>().Init(false, file, fileName);
+				button.GetComponent<FileButtonScript>().Init(false, file, fileName);
 			}
 		}
 	}
