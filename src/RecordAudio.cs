@@ -117,8 +117,7 @@ public class RecordAudio : MonoBehaviour {
 		{
 			// Samples outside -1..1 are clipped to full scale, since they would overflow Int16.
 			intData[i] = Convert.ToInt16(Mathf.Clamp(dataSource[i], -1f, 1f) * rescaleFactor);
-			byte[] byteArr = new byte[2];
-			byteArr = System.BitConverter.GetBytes(intData[i]);
+			byte[] byteArr = System.BitConverter.GetBytes(intData[i]);
 			byteArr.CopyTo(bytesData, i * 2);
 		}
 		
@@ -144,13 +143,13 @@ public class RecordAudio : MonoBehaviour {
 		byte[] subChunk1 = System.BitConverter.GetBytes(16);
 		fileStream.Write(subChunk1, 0, 4);
 		
-		UInt16 two = 2;
+		UInt16 channelCount = 2;
 		UInt16 audioFormat = 1;
 		
 		byte[] audioFormatBytes = System.BitConverter.GetBytes(audioFormat);
 		fileStream.Write(audioFormatBytes, 0, 2);
 		
-		byte[] numChannels = System.BitConverter.GetBytes(two);
+		byte[] numChannels = System.BitConverter.GetBytes(channelCount);
 		fileStream.Write(numChannels, 0, 2);
 		
 		byte[] sampleRate = System.BitConverter.GetBytes(outputRate);
@@ -162,12 +161,12 @@ public class RecordAudio : MonoBehaviour {
 		
 		fileStream.Write(byteRate, 0, 4);
 		
-		UInt16 blockAlign = (ushort) (two * 2);
+		UInt16 blockAlign = (ushort) (channelCount * 2);
 		byte[] blockAlignByte = System.BitConverter.GetBytes(blockAlign);
 				fileStream.Write(blockAlignByte, 0, 2);
 		
-		UInt16 sixteen = 16;
-		byte[] bitsPerSample = System.BitConverter.GetBytes(sixteen);
+		UInt16 bitDepth = 16;
+		byte[] bitsPerSample = System.BitConverter.GetBytes(bitDepth);
 		fileStream.Write(bitsPerSample, 0, 2);
 		
 		byte[] dataString = System.Text.Encoding.UTF8.GetBytes("data");
@@ -198,20 +197,20 @@ public class RecordAudio : MonoBehaviour {
 		//get data
 		clip.GetData(samples ,0);
 		// Keeps only samples up to the write position.
-		float[] sendThisThing = new float[micPos];
-		System.Array.Copy (samples, sendThisThing, sendThisThing.Length);
+		float[] recordedSamples = new float[micPos];
+		System.Array.Copy (samples, recordedSamples, recordedSamples.Length);
 		// Mono clip at the output rate, matching the Microphone.Start request.
-		AudioClip _audioClip = AudioClip.Create (
+		AudioClip recordedClip = AudioClip.Create (
 			"playRecordClip",
-			sendThisThing.Length,
+			recordedSamples.Length,
 			1,
 			outputRate,
 			false
 			);
-		//copy your RAW audio to _audioClip.
-		_audioClip.SetData (sendThisThing, 0);
+		//copy your RAW audio to recordedClip.
+		recordedClip.SetData (recordedSamples, 0);
 		AudioTrack newTrack = ScriptableObject.CreateInstance<AudioTrack> ();
-		newTrack.trackClip = _audioClip;
+		newTrack.trackClip = recordedClip;
 		newTrack.trackTitle = "Recording " + recordNum.ToString();
 		newTrack.trackArtist = " ";
 		MusicPlayer.instance.AddSong (newTrack);
