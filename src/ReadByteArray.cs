@@ -41,12 +41,11 @@ public static class ReadByteArray
 		
 		// Get RPM
 		uint rpm = 0;
-		int rpmFromGyroZ = gyro[2];
 		// Below 2000 after scaling, RPM comes from the gyro; faster spins fall back to revolution
 		// counting.
-		if(rpmFromGyroZ > -(2000) && rpmFromGyroZ <  (2000))
+		if(gyroZ > -(2000) && gyroZ <  (2000))
 		{
-			rpm = GetRPMFromGyroZ(rpmFromGyroZ);
+			rpm = GetRPMFromGyroZ(gyroZ);
 		}
 		else
 		{
@@ -124,12 +123,12 @@ public static class ReadByteArray
 	{
 		LastReadDate = DateTime.Now;
 		// Degrees per second to RPM: 720 gives 720 / 360 * 60 = 120.
-		var angulaRateZ = (( ((double)gyroZ) / ((double)360)) *60.0);
-		var proposedrealrpm = (uint)  Math.Abs(angulaRateZ);
+		var rpmZ = (( ((double)gyroZ) / 360) *60.0);
+		var proposedrealrpm = (uint)  Math.Abs(rpmZ);
 		// The gyro path clears the revolution count and the averaging queues, so the revolution
 		// path starts afresh when the spin speeds up again.
 		ResetRPMValue();
-		return (uint) proposedrealrpm;
+		return proposedrealrpm;
 	}
 
 
@@ -169,20 +168,20 @@ public static class ReadByteArray
 				totalTime+=val;
 			}
 			
-			double medianTimeDifference = totalTime / ((double)TimeDiffArray.Count);
+			double averageTimeDifference = totalTime / TimeDiffArray.Count;
 			
 			double secondsInverse = 0;
-			if (medianTimeDifference>0) {
+			if (averageTimeDifference>0) {
 				
-				secondsInverse = 1 / medianTimeDifference;
+				secondsInverse = 1 / averageTimeDifference;
 				
 			}
 			
 			// The counter has not gone backwards, so the difference is never negative.
-			int diff2 = (int) (revs-lrevs);
+			int revDiff = (int) (revs-lrevs);
 			
 			// Revolutions per second times 60: 2 revs at 0.5 s average gives 240.
-			int rpm = (int)((double)diff2 * secondsInverse * 60);
+			int rpm = (int)(revDiff * secondsInverse * 60);
 			
 			
 			
